@@ -515,7 +515,7 @@ namespace YugiohUnpacker
                 }
                 for (int j = 0; j < 4; j++)
                 {
-                    outData[(int)inputFileStream.Position + j] = BitConverter.GetBytes(this.m_KonamiFileInfoArray[i].Offset)[j];
+                    outData[(int)inputFileStream.Position + j] = BitConverter.GetBytes(this.m_KonamiFileInfoArray[i].CompressedSize)[j];
                 }
                 for (int j = 0; j < 4; j++)
                 {
@@ -523,7 +523,7 @@ namespace YugiohUnpacker
                 }
                 for (int j = 0; j < 4; j++)
                 {
-                    outData[(int)inputFileStream.Position + 8 + j] = BitConverter.GetBytes(this.m_KonamiFileInfoArray[i].CompressedSize)[j];
+                    outData[(int)inputFileStream.Position + 8 + j] = BitConverter.GetBytes(this.m_KonamiFileInfoArray[i].Offset)[j];
                 }
                 begin += 268;
             }

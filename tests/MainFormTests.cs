@@ -145,5 +145,24 @@ namespace YugiohUnpacker.Tests
             Assert.Equal(s_Data[1], File.ReadAllBytes(Path.Combine(outDirectory, Path.Combine("data", Path.Combine("sub", "b.pak")))));
             Assert.False(File.Exists(Path.Combine(m_Directory, "escaped.bin")));
         }
+
+        [Fact]
+        public void ReplacedArchiveOpensAgainWithNewSizesAndBytes()
+        {
+            WriteArchive(m_DatFileName, s_Names, s_Data, s_UncompressedSizes);
+            Run("Load", m_DatFileName);
+            string newFileName = Path.Combine(m_Directory, "new.bin");
+            byte[] newData = Bytes(25, 9);
+            File.WriteAllBytes(newFileName, newData);
+            Run("Replace", newFileName, new int[] { 1 });
+
+            Run("Load", m_DatFileName);
+            Assert.Equal(new string[] { @"a.bin|data\|10|10", @"b.pak|data\sub\|25|25", "c.txt||3|3" }, Rows());
+            string outDirectory = Path.Combine(m_Directory, "out");
+            Run("Extract", outDirectory, new int[] { 0, 1, 2 });
+            Assert.Equal(s_Data[0], File.ReadAllBytes(Path.Combine(outDirectory, Path.Combine("data", "a.bin"))));
+            Assert.Equal(newData, File.ReadAllBytes(Path.Combine(outDirectory, Path.Combine("data", Path.Combine("sub", "b.pak")))));
+            Assert.Equal(s_Data[2], File.ReadAllBytes(Path.Combine(outDirectory, "c.txt")));
+        }
     }
 }

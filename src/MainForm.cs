@@ -324,36 +324,36 @@ namespace YugiohUnpacker
             // The name is kept so extract and replace reopen the same archive.
             m_DatFileName = fileName;
 
-            FileStream fileStream = File.Open(fileName, FileMode.Open);
-            byte[] bytes = new byte[256];
-            // The 4-byte entry count sits at byte 8, and the 268-byte index entries follow it
-            // directly.
-            fileStream.Position = 8;
-            fileStream.Read(bytes, 0, 4);
-
-            this.m_KonamiFileInfoArray = new KonamiFileInfo[BitConverter.ToInt32(bytes, 0)];
-
-            // j runs 100, 200, ... so j / count is the percent done, e.g. 4 entries report 25, 50,
-            // 75, 100.
-            for (int i = 0, j = 100; i < m_KonamiFileInfoArray.Length; i++, j += 100)
+            using (FileStream fileStream = File.Open(fileName, FileMode.Open))
             {
-                // Each entry starts with a 256-byte name field, ended by the first zero byte.
-                fileStream.Read(bytes, 0, 256);
-                string relativeFilePathAndName = ReadKonamiString(bytes);
+                byte[] bytes = new byte[256];
+                // The 4-byte entry count sits at byte 8, and the 268-byte index entries follow it
+                // directly.
+                fileStream.Position = 8;
                 fileStream.Read(bytes, 0, 4);
-                int compressedSize, uncompressedSize, offset;
-                compressedSize = BitConverter.ToInt32(bytes, 0);
-                fileStream.Read(bytes, 0, 4);
-                uncompressedSize = BitConverter.ToInt32(bytes, 0);
-                fileStream.Read(bytes, 0, 4);
-                offset = BitConverter.ToInt32(bytes, 0);
-                // Sizes and offset are read as signed and stored as unsigned; values at or above
-                // 2^31 wrap.
-                this.m_KonamiFileInfoArray[i] = new KonamiFileInfo(relativeFilePathAndName, (uint)compressedSize, (uint)uncompressedSize, (uint)offset);
-                bw.ReportProgress(j / m_KonamiFileInfoArray.Length);
-            }
 
-            fileStream.Close();
+                this.m_KonamiFileInfoArray = new KonamiFileInfo[BitConverter.ToInt32(bytes, 0)];
+
+                // j runs 100, 200, ... so j / count is the percent done, e.g. 4 entries report 25, 50,
+                // 75, 100.
+                for (int i = 0, j = 100; i < m_KonamiFileInfoArray.Length; i++, j += 100)
+                {
+                    // Each entry starts with a 256-byte name field, ended by the first zero byte.
+                    fileStream.Read(bytes, 0, 256);
+                    string relativeFilePathAndName = ReadKonamiString(bytes);
+                    fileStream.Read(bytes, 0, 4);
+                    int compressedSize, uncompressedSize, offset;
+                    compressedSize = BitConverter.ToInt32(bytes, 0);
+                    fileStream.Read(bytes, 0, 4);
+                    uncompressedSize = BitConverter.ToInt32(bytes, 0);
+                    fileStream.Read(bytes, 0, 4);
+                    offset = BitConverter.ToInt32(bytes, 0);
+                    // Sizes and offset are read as signed and stored as unsigned; values at or above
+                    // 2^31 wrap.
+                    this.m_KonamiFileInfoArray[i] = new KonamiFileInfo(relativeFilePathAndName, (uint)compressedSize, (uint)uncompressedSize, (uint)offset);
+                    bw.ReportProgress(j / m_KonamiFileInfoArray.Length);
+                }
+            }
         }
 
         private void openDatBackgroundWorker_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
@@ -363,7 +363,18 @@ namespace YugiohUnpacker
 
         private void openDatBackgroundWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
-            ShowKonamiFiles();
+            if (e.Error != null)
+            {
+                // A failed read leaves no archive open, as before the first one.
+                m_KonamiFileInfoArray = null;
+                m_DatFileName = null;
+                fileListView.Items.Clear();
+                MessageBox.Show(this, e.Error.Message);
+            }
+            else
+            {
+                ShowKonamiFiles();
+            }
             workProgressBar.Value = 0;
             ToggleUI(true);
         }
@@ -382,37 +393,35 @@ namespace YugiohUnpacker
             string basePrefix = baseDirectory.EndsWith(Path.DirectorySeparatorChar.ToString())
                 ? baseDirectory
                 : baseDirectory + Path.DirectorySeparatorChar;
-            FileStream inputFileStream = File.Open(this.m_DatFileName, FileMode.Open);
-
-            for (int i = 0, j = 100; i < indices.Length; i++, j += 100)
+            using (FileStream inputFileStream = File.Open(this.m_DatFileName, FileMode.Open))
             {
-                KonamiFileInfo fileInfo = this.m_KonamiFileInfoArray[indices[i]];
-                // Archive names may hold ".." or rooted parts; after full-path resolution any
-                // entry landing outside the chosen folder is skipped.
-                string filePathAndName = Path.GetFullPath(directoryName + @"\" + fileInfo.RelativeFilePathAndName);
-
-                if (!filePathAndName.StartsWith(basePrefix, StringComparison.OrdinalIgnoreCase))
+                for (int i = 0, j = 100; i < indices.Length; i++, j += 100)
                 {
-                    // Skipped entries still report progress so the bar ends at 100.
+                    KonamiFileInfo fileInfo = this.m_KonamiFileInfoArray[indices[i]];
+                    // Archive names may hold ".." or rooted parts; after full-path resolution any
+                    // entry landing outside the chosen folder is skipped.
+                    string filePathAndName = Path.GetFullPath(directoryName + @"\" + fileInfo.RelativeFilePathAndName);
+
+                    if (!filePathAndName.StartsWith(basePrefix, StringComparison.OrdinalIgnoreCase))
+                    {
+                        // Skipped entries still report progress so the bar ends at 100.
+                        bw.ReportProgress(j / indices.Length);
+                        continue;
+                    }
+
+                    Directory.CreateDirectory(Path.GetDirectoryName(filePathAndName));
+                    using (FileStream outputFileStream = File.Create(filePathAndName))
+                    {
+                        inputFileStream.Position = fileInfo.Offset;
+                        // Entries are written with their stored bytes, CompressedSize long, without
+                        // decompressing.
+                        buffer = new byte[fileInfo.CompressedSize];
+                        inputFileStream.Read(buffer, 0, buffer.Length);
+                        outputFileStream.Write(buffer, 0, buffer.Length);
+                    }
                     bw.ReportProgress(j / indices.Length);
-                    continue;
                 }
-
-                Directory.CreateDirectory(Path.GetDirectoryName(filePathAndName));
-                FileStream outputFileStream = File.Create(filePathAndName);
-
-                inputFileStream.Position = fileInfo.Offset;
-                // Entries are written with their stored bytes, CompressedSize long, without
-                // decompressing.
-                buffer = new byte[fileInfo.CompressedSize];
-                inputFileStream.Read(buffer, 0, buffer.Length);
-                outputFileStream.Write(buffer, 0, buffer.Length);
-
-                outputFileStream.Close();
-                bw.ReportProgress(j / indices.Length);
             }
-
-            inputFileStream.Close();
         }
 
         private void extractBackgroundWorker_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
@@ -424,6 +433,10 @@ namespace YugiohUnpacker
         {
             workProgressBar.Value = 0;
             ToggleUI(true);
+            if (e.Error != null)
+            {
+                MessageBox.Show(this, e.Error.Message);
+            }
         }
 
         private void replaceBackgroundWorker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
@@ -457,77 +470,79 @@ namespace YugiohUnpacker
                 }
             }
 
-            FileStream inputFileStream = File.Open(this.m_DatFileName, FileMode.Open);
-            // The output array is sized once from the old length plus the net change; every entry
-            // is then copied to its new offset inside it.
-            byte[] outData = new byte[inputFileStream.Length + sizeChange];
-            // The first 12 bytes are copied unchanged; they hold the entry count at position 8.
-            inputFileStream.Read(bytes, 0, 12);
-            for (int i = 0; i < 12; i++)
+            byte[] outData;
+            using (FileStream inputFileStream = File.Open(this.m_DatFileName, FileMode.Open))
             {
-                outData[i] = bytes[i];
-            }
-            byte[] data;
-            for (int i = 0, j = 100; i < m_KonamiFileInfoArray.Length; i++, j += 100)
-            {
-                // Replaced entries take the new file's bytes; all others are copied from their old
-                // offset in the open archive.
-                if (Array.BinarySearch(indices, i) >= 0)
+                // The output array is sized once from the old length plus the net change; every entry
+                // is then copied to its new offset inside it.
+                outData = new byte[inputFileStream.Length + sizeChange];
+                // The first 12 bytes are copied unchanged; they hold the entry count at position 8.
+                inputFileStream.Read(bytes, 0, 12);
+                for (int i = 0; i < 12; i++)
                 {
-                    for (int k = 0; k < inData.Length; k++)
+                    outData[i] = bytes[i];
+                }
+                byte[] data;
+                for (int i = 0, j = 100; i < m_KonamiFileInfoArray.Length; i++, j += 100)
+                {
+                    // Replaced entries take the new file's bytes; all others are copied from their old
+                    // offset in the open archive.
+                    if (Array.BinarySearch(indices, i) >= 0)
                     {
-                        outData[offsets[i] + k] = inData[k];
+                        for (int k = 0; k < inData.Length; k++)
+                        {
+                            outData[offsets[i] + k] = inData[k];
+                        }
                     }
-                }
-                else
-                {
-                    KonamiFileInfo file = this.m_KonamiFileInfoArray[i];
-                    data = new byte[file.CompressedSize];
-                    inputFileStream.Position = file.Offset;
-                    inputFileStream.Read(data, 0, data.Length);
-                    for (int k = 0; k < data.Length; k++)
+                    else
                     {
-                        outData[offsets[i] + k] = data[k];
+                        KonamiFileInfo file = this.m_KonamiFileInfoArray[i];
+                        data = new byte[file.CompressedSize];
+                        inputFileStream.Position = file.Offset;
+                        inputFileStream.Read(data, 0, data.Length);
+                        for (int k = 0; k < data.Length; k++)
+                        {
+                            outData[offsets[i] + k] = data[k];
+                        }
                     }
+                    bw.ReportProgress(j / m_KonamiFileInfoArray.Length);
                 }
-                bw.ReportProgress(j / m_KonamiFileInfoArray.Length);
-            }
 
-            for (int i = 0; i < this.m_KonamiFileInfoArray.Length; i++)
-            {
-                // Offsets are updated only after all data is copied, because the copy above still
-                // reads each entry from its old offset.
-                this.m_KonamiFileInfoArray[i].Offset = (uint)offsets[i];
-            }
+                for (int i = 0; i < this.m_KonamiFileInfoArray.Length; i++)
+                {
+                    // Offsets are updated only after all data is copied, because the copy above still
+                    // reads each entry from its old offset.
+                    this.m_KonamiFileInfoArray[i].Offset = (uint)offsets[i];
+                }
 
-            // Index entries start at byte 12 and are 268 bytes each: a 256-byte name plus three
-            // 4-byte values.
-            int begin = 12;
-            for (int i = 0; i < this.m_KonamiFileInfoArray.Length; i++)
-            {
-                inputFileStream.Position = begin;
-                // The name block is copied as stored, so its byte encoding is kept; after this
-                // read the stream sits at the entry's first numeric field.
-                inputFileStream.Read(bytes, 0, 256);
-                for (int j = 0; j < 256; j++)
+                // Index entries start at byte 12 and are 268 bytes each: a 256-byte name plus three
+                // 4-byte values.
+                int begin = 12;
+                for (int i = 0; i < this.m_KonamiFileInfoArray.Length; i++)
                 {
-                    outData[begin + j] = bytes[j];
+                    inputFileStream.Position = begin;
+                    // The name block is copied as stored, so its byte encoding is kept; after this
+                    // read the stream sits at the entry's first numeric field.
+                    inputFileStream.Read(bytes, 0, 256);
+                    for (int j = 0; j < 256; j++)
+                    {
+                        outData[begin + j] = bytes[j];
+                    }
+                    for (int j = 0; j < 4; j++)
+                    {
+                        outData[(int)inputFileStream.Position + j] = BitConverter.GetBytes(this.m_KonamiFileInfoArray[i].CompressedSize)[j];
+                    }
+                    for (int j = 0; j < 4; j++)
+                    {
+                        outData[(int)inputFileStream.Position + 4 + j] = BitConverter.GetBytes(this.m_KonamiFileInfoArray[i].UncompressedSize)[j];
+                    }
+                    for (int j = 0; j < 4; j++)
+                    {
+                        outData[(int)inputFileStream.Position + 8 + j] = BitConverter.GetBytes(this.m_KonamiFileInfoArray[i].Offset)[j];
+                    }
+                    begin += 268;
                 }
-                for (int j = 0; j < 4; j++)
-                {
-                    outData[(int)inputFileStream.Position + j] = BitConverter.GetBytes(this.m_KonamiFileInfoArray[i].CompressedSize)[j];
-                }
-                for (int j = 0; j < 4; j++)
-                {
-                    outData[(int)inputFileStream.Position + 4 + j] = BitConverter.GetBytes(this.m_KonamiFileInfoArray[i].UncompressedSize)[j];
-                }
-                for (int j = 0; j < 4; j++)
-                {
-                    outData[(int)inputFileStream.Position + 8 + j] = BitConverter.GetBytes(this.m_KonamiFileInfoArray[i].Offset)[j];
-                }
-                begin += 268;
             }
-            inputFileStream.Close();
 
             // The archive is overwritten only after the whole new image is built in memory.
             File.WriteAllBytes(this.m_DatFileName, outData);
@@ -543,6 +558,13 @@ namespace YugiohUnpacker
             ShowKonamiFiles();
             workProgressBar.Value = 0;
             ToggleUI(true);
+            if (e.Error != null)
+            {
+                MessageBox.Show(this, e.Error.Message);
+                // The sizes in memory may already be the new file's, so the archive is read again
+                // from disk.
+                Load(m_DatFileName);
+            }
         }
 
         private void openDatButton_Click(object sender, System.EventArgs e)

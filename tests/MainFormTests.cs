@@ -1,6 +1,8 @@
 namespace YugiohUnpacker.Tests
 {
     using System;
+    using System.Collections;
+    using System.Collections.Generic;
     using System.IO;
     using System.Reflection;
     using System.Text;
@@ -90,6 +92,28 @@ namespace YugiohUnpacker.Tests
             Assert.True(openDatButton.Enabled, method + " did not finish");
         }
 
+        private string[] RunClosingDialogs(string method, params object[] args)
+        {
+            List<string> dialogs = new List<string>();
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+            timer.Interval = 100;
+            timer.Tick += delegate
+            {
+                foreach (Form form in new ArrayList(Application.OpenForms))
+                {
+                    if (form != m_Form)
+                    {
+                        dialogs.Add(form.GetType().Name);
+                        form.Close();
+                    }
+                }
+            };
+            timer.Start();
+            Run(method, args);
+            timer.Dispose();
+            return dialogs.ToArray();
+        }
+
         private string[] Rows()
         {
             ListView list = (ListView)Field("fileListView");
@@ -114,11 +138,16 @@ namespace YugiohUnpacker.Tests
         }
 
         [Fact]
-        public void OpenListsNameFolderAndBothSizes()
+        public void OpenListsNameFolderAndBothSizesAndReportsAMissingArchive()
         {
             WriteArchive(m_DatFileName, s_Names, s_Data, s_UncompressedSizes);
             Run("Load", m_DatFileName);
             Assert.Equal(new string[] { @"a.bin|data\|10|10", @"b.pak|data\sub\|40|6", "c.txt||3|3" }, Rows());
+
+            Assert.Single(RunClosingDialogs("Load", Path.Combine(m_Directory, "missing.dat")));
+            Assert.Empty(Rows());
+            ((CheckBox)Field("showCompressedCheckBox")).Checked = false;
+            Assert.Null(Field("m_DatFileName"));
         }
 
         [Fact]

@@ -25,13 +25,9 @@ namespace YugiohUnpacker
         private System.Windows.Forms.CheckBox showCompressedCheckBox;
         private System.Windows.Forms.ColumnHeader fileNameColumnHeader;
         private System.Windows.Forms.ColumnHeader filePathColumnHeader;
-        private System.Windows.Forms.ColumnHeader UncompressedSizeColumnHeader;
-        private System.Windows.Forms.ColumnHeader CompressedSizeColumnHeader;
+        private System.Windows.Forms.ColumnHeader uncompressedSizeColumnHeader;
+        private System.Windows.Forms.ColumnHeader compressedSizeColumnHeader;
         private System.Windows.Forms.OpenFileDialog replaceFileDialog;
-        private System.Windows.Forms.ColumnHeader columnHeader1;
-        private System.Windows.Forms.ColumnHeader columnHeader2;
-        private System.Windows.Forms.ColumnHeader columnHeader3;
-        private System.Windows.Forms.ColumnHeader columnHeader4;
 
         /// <summary>
         /// Required designer variable.
@@ -81,10 +77,10 @@ namespace YugiohUnpacker
             this.replaceButton = new System.Windows.Forms.Button();
             this.workProgressBar = new System.Windows.Forms.ProgressBar();
             this.fileListView = new System.Windows.Forms.ListView();
-            this.columnHeader1 = new System.Windows.Forms.ColumnHeader();
-            this.columnHeader2 = new System.Windows.Forms.ColumnHeader();
-            this.columnHeader3 = new System.Windows.Forms.ColumnHeader();
-            this.columnHeader4 = new System.Windows.Forms.ColumnHeader();
+            this.fileNameColumnHeader = new System.Windows.Forms.ColumnHeader();
+            this.filePathColumnHeader = new System.Windows.Forms.ColumnHeader();
+            this.uncompressedSizeColumnHeader = new System.Windows.Forms.ColumnHeader();
+            this.compressedSizeColumnHeader = new System.Windows.Forms.ColumnHeader();
             this.openDatFileDialog = new System.Windows.Forms.OpenFileDialog();
             this.openDatBackgroundWorker = new System.ComponentModel.BackgroundWorker();
             this.extractBackgroundWorker = new System.ComponentModel.BackgroundWorker();
@@ -134,10 +130,10 @@ namespace YugiohUnpacker
             // fileListView
             // 
             this.fileListView.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
-            this.columnHeader1,
-            this.columnHeader2,
-            this.columnHeader3,
-            this.columnHeader4});
+            this.fileNameColumnHeader,
+            this.filePathColumnHeader,
+            this.uncompressedSizeColumnHeader,
+            this.compressedSizeColumnHeader});
             this.fileListView.FullRowSelect = true;
             this.fileListView.HeaderStyle = System.Windows.Forms.ColumnHeaderStyle.Nonclickable;
             this.fileListView.HideSelection = false;
@@ -148,29 +144,29 @@ namespace YugiohUnpacker
             this.fileListView.UseCompatibleStateImageBehavior = false;
             this.fileListView.View = System.Windows.Forms.View.Details;
             // 
-            // columnHeader1
+            // fileNameColumnHeader
             // 
-            this.columnHeader1.Name = "columnHeader1";
-            this.columnHeader1.Text = "File Name";
-            this.columnHeader1.Width = 83;
+            this.fileNameColumnHeader.Name = "fileNameColumnHeader";
+            this.fileNameColumnHeader.Text = "File Name";
+            this.fileNameColumnHeader.Width = 83;
             // 
-            // columnHeader2
+            // filePathColumnHeader
             // 
-            this.columnHeader2.Name = "columnHeader2";
-            this.columnHeader2.Text = "Relative Path";
-            this.columnHeader2.Width = 96;
+            this.filePathColumnHeader.Name = "filePathColumnHeader";
+            this.filePathColumnHeader.Text = "Relative Path";
+            this.filePathColumnHeader.Width = 96;
             // 
-            // columnHeader3
+            // uncompressedSizeColumnHeader
             // 
-            this.columnHeader3.Name = "columnHeader3";
-            this.columnHeader3.Text = "Uncompressed Size";
-            this.columnHeader3.Width = 112;
+            this.uncompressedSizeColumnHeader.Name = "uncompressedSizeColumnHeader";
+            this.uncompressedSizeColumnHeader.Text = "Uncompressed Size";
+            this.uncompressedSizeColumnHeader.Width = 112;
             // 
-            // columnHeader4
+            // compressedSizeColumnHeader
             // 
-            this.columnHeader4.Name = "columnHeader4";
-            this.columnHeader4.Text = "Compressed Size";
-            this.columnHeader4.Width = 114;
+            this.compressedSizeColumnHeader.Name = "compressedSizeColumnHeader";
+            this.compressedSizeColumnHeader.Text = "Compressed Size";
+            this.compressedSizeColumnHeader.Width = 114;
             // 
             // openDatFileDialog
             // 

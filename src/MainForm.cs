@@ -460,9 +460,9 @@ namespace YugiohUnpacker
                     KonamiFileInfo file = this.m_KonamiFileInfoArray[i];
                     // The new data is stored as is, so both sizes become its length and the entry
                     // will no longer be hidden as compressed.
-                    sizeChange += ((int)inData.Length - (int)file.CompressedSize);
+                    sizeChange += inData.Length - (int)file.CompressedSize;
                     file.UncompressedSize = (uint)inData.Length;
-                    this.m_KonamiFileInfoArray[i].CompressedSize = (uint)inData.Length;
+                    file.CompressedSize = (uint)inData.Length;
                 }
             }
 
